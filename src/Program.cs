@@ -13,6 +13,7 @@ static class Program
         {
             int rc = AdBlock.CliApply(args);
             Console.WriteLine(AdBlock.ReadResultFile());
+            if (rc == 0 && cmd != "restore") AdBlock.SetIntent(cmd == "on");
             return rc;
         }
         if (cmd == "selftest")
@@ -20,8 +21,34 @@ static class Program
             AdBlock.Dir = DirArg(args);
             return AdBlock.SelfTestCli();
         }
+        if (cmd == "" || cmd == "--dir") return Resident(DirArg(args));
         Usage();
         return 2;
+    }
+
+    // 常驻：报一行状态；用户要开着拦截，就守听 127.0.0.1 的 80/443 并逐条报出拦截，回车或输入结束时退出
+    static int Resident(string dir)
+    {
+        AdBlock.Init(dir);
+        Console.WriteLine("hosts 拦截段：" + (AdBlock.IsEnabled() ? "已写入" : "没有") + "；hosts 可写：" + (AdBlock.CanWriteHosts() ? "是" : "否")
+            + "；规则 " + AdBlock.RuleCount + " 条；今日拦截 " + AdBlock.TodayCount + " 次，累计 " + AdBlock.TotalCount + " 次；最近一次："
+            + (AdBlock.LastDomain.Length > 0 ? AdBlock.LastDomain + " " + AdBlock.LastTime : "无"));
+        if (!AdBlock.WantOn)
+        {
+            Console.WriteLine("广告拦截已关闭，用 on 开启");
+            return 1;
+        }
+        AdBlock.OnBlocked = delegate(string domain, int today)
+        {
+            Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " 已拦截 " + domain + "（今日第 " + today + " 次）");
+        };
+        AdBlock.StartSink();
+        if (AdBlock.SinkInfo.Length > 0) Console.WriteLine(AdBlock.SinkInfo);
+        if (!AdBlock.SinkActive) return 1;
+        Console.WriteLine("正在守听 127.0.0.1:80 / 443，回车退出");
+        Console.ReadLine();
+        AdBlock.StopSink();
+        return 0;
     }
 
     // --dir 后面那个就是数据目录；没给就用空串（EnsureDir 会换成默认目录）
@@ -39,6 +66,7 @@ static class Program
         Console.WriteLine("  AdBlock off [--dir 数据目录]        关闭并还原");
         Console.WriteLine("  AdBlock restore [--dir 数据目录]    用备份原样覆盖 hosts");
         Console.WriteLine("  AdBlock selftest [--dir 数据目录]   自检");
+        Console.WriteLine("  AdBlock [--dir 数据目录]            常驻：报状态，守听 80/443 统计拦截");
     }
 
     // 取本程序集里内嵌资源的全部字节；没有这个资源就返回 null

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net.Sockets;
+using System.Text;
 using Xunit;
 
 // AdBlock 全是静态状态，SystemRoot 又是整个进程共用的，测试不能并行
@@ -33,6 +36,7 @@ public class AdBlockTests : IDisposable
         StringWriter w = new StringWriter();
         TextWriter old = Console.Out;
         Console.SetOut(w);
+        Console.SetIn(new StringReader(""));
         try { Assert.Equal(expect, Program.Main(args)); }
         finally { Console.SetOut(old); }
         return w.ToString().Trim();
@@ -55,12 +59,14 @@ public class AdBlockTests : IDisposable
         Assert.Contains("127.0.0.1 doubleclick.net\r\n", t);
         Assert.StartsWith("# test hosts\r\n127.0.0.1 localhost\r\n", t);
         Assert.Equal(Original, File.ReadAllText(Path.Combine(dir, "adblock_hosts.bak")));
+        Assert.True(AdBlock.WantOn);
 
         Assert.StartsWith("OK off rules=", Run(0, "off", "--dir", dir));
         t = File.ReadAllText(hosts);
         Assert.DoesNotContain(AdBlock.MARK_BEGIN, t);
         Assert.DoesNotContain("doubleclick.net", t);
         Assert.Contains("127.0.0.1 localhost", t);
+        Assert.Contains("广告拦截已关闭", Run(1, "--dir", dir));
     }
 
     [Fact]
@@ -70,6 +76,39 @@ public class AdBlockTests : IDisposable
         Run(0, "on", "--dir", dir);
         Assert.Equal("OK restore rules=" + AdBlock.RuleCount, Run(0, "restore", "--dir", dir));
         Assert.Equal(Original, File.ReadAllText(hosts));
+    }
+
+    // 发一段数据给本机的黑洞口，读到对方断开为止：它处理完才断开，所以返回时这次连接已经计过数（读有超时上限）
+    static void Send(int port, byte[] data)
+    {
+        using (TcpClient c = new TcpClient("127.0.0.1", port))
+        {
+            c.ReceiveTimeout = 5000;
+            NetworkStream s = c.GetStream();
+            s.Write(data, 0, data.Length);
+            try { while (s.Read(new byte[64], 0, 64) > 0) { } } catch (IOException) { }
+        }
+    }
+
+    [Fact]
+    public void SinkCountsOnlyRuleDomains()
+    {
+        Run(0, "on", "--dir", dir);
+        List<string> seen = new List<string>();
+        AdBlock.OnBlocked = delegate(string domain, int today) { lock (seen) seen.Add(domain); };
+        int before = AdBlock.TodayCount;
+        AdBlock.StartSink();
+        try
+        {
+            Assert.True(AdBlock.SinkActive, AdBlock.SinkInfo);
+            Send(80, Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: ads.toutiao.com\r\n\r\n"));
+            Send(443, AdBlock.BuildTestClientHello("gdt.qq.com"));
+            Send(80, Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: example.com\r\n\r\n"));
+            for (int i = 0; i < 100 && AdBlock.TodayCount < before + 2; i++) System.Threading.Thread.Sleep(50);
+        }
+        finally { AdBlock.StopSink(); AdBlock.OnBlocked = null; }
+        Assert.Equal(before + 2, AdBlock.TodayCount);
+        Assert.Equal(new string[] { "ads.toutiao.com", "gdt.qq.com" }, seen.ToArray());
     }
 
     [Fact]
