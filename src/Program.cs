@@ -21,9 +21,24 @@ static class Program
             AdBlock.Dir = DirArg(args);
             return AdBlock.SelfTestCli();
         }
+        if (cmd == "update" && args.Length > 1 && args[1] != "--dir") return Update(args[1], DirArg(args));
         if (cmd == "" || cmd == "--dir") return Resident(DirArg(args));
         Usage();
         return 2;
+    }
+
+    // 在线更新规则库：下载成功且条数够才换上，并存成数据目录里的规则文件
+    static int Update(string url, string dir)
+    {
+        AdBlock.Init(dir);
+        string err, body;
+        if (!AdBlock.UpdateRules(url, out err, out body))
+        {
+            Console.WriteLine("ERR " + err);
+            return 1;
+        }
+        Console.WriteLine("OK rules=" + AdBlock.RuleCount);
+        return 0;
     }
 
     // 常驻：报一行状态；用户要开着拦截，就守听 127.0.0.1 的 80/443 并逐条报出拦截，回车或输入结束时退出
@@ -66,6 +81,7 @@ static class Program
         Console.WriteLine("  AdBlock off [--dir 数据目录]        关闭并还原");
         Console.WriteLine("  AdBlock restore [--dir 数据目录]    用备份原样覆盖 hosts");
         Console.WriteLine("  AdBlock selftest [--dir 数据目录]   自检");
+        Console.WriteLine("  AdBlock update 网址 [--dir 数据目录] 在线更新规则库");
         Console.WriteLine("  AdBlock [--dir 数据目录]            常驻：报状态，守听 80/443 统计拦截");
     }
 

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 // AdBlock 全是静态状态，SystemRoot 又是整个进程共用的，测试不能并行
@@ -104,11 +106,58 @@ public class AdBlockTests : IDisposable
             Send(80, Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: ads.toutiao.com\r\n\r\n"));
             Send(443, AdBlock.BuildTestClientHello("gdt.qq.com"));
             Send(80, Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: example.com\r\n\r\n"));
-            for (int i = 0; i < 100 && AdBlock.TodayCount < before + 2; i++) System.Threading.Thread.Sleep(50);
+            for (int i = 0; i < 100 && AdBlock.TodayCount < before + 2; i++) Thread.Sleep(50);
         }
         finally { AdBlock.StopSink(); AdBlock.OnBlocked = null; }
         Assert.Equal(before + 2, AdBlock.TodayCount);
         Assert.Equal(new string[] { "ads.toutiao.com", "gdt.qq.com" }, seen.ToArray());
+    }
+
+    [Fact]
+    public void UpdateTakesListAndRefusesShortOne()
+    {
+        TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+        free.Stop();
+        HttpListener http = new HttpListener();
+        http.Prefixes.Add(url);
+        http.Start();
+        string[] served = new string[1];
+        Thread t = new Thread(delegate()
+        {
+            try
+            {
+                while (true)
+                {
+                    HttpListenerContext c = http.GetContext();
+                    byte[] b = Encoding.UTF8.GetBytes(served[0]);
+                    c.Response.OutputStream.Write(b, 0, b.Length);
+                    c.Response.Close();
+                }
+            }
+            catch { }
+        });
+        t.IsBackground = true;
+        t.Start();
+        try
+        {
+            StringBuilder list = new StringBuilder("# made-up list\n");
+            for (int i = 0; i < 25; i++) list.Append("0.0.0.0 ad" + i + ".made-up-ads.test\n");
+            served[0] = list.ToString();
+            Assert.Equal("OK rules=25", Run(0, "update", url + "list.txt", "--dir", dir));
+            Run(0, "on", "--dir", dir);
+            string h = File.ReadAllText(hosts);
+            Assert.Contains("127.0.0.1 ad0.made-up-ads.test\r\n", h);
+            Assert.Contains("127.0.0.1 ad24.made-up-ads.test\r\n", h);
+            Assert.DoesNotContain("doubleclick.net", h);
+
+            served[0] = "0.0.0.0 ad99.made-up-ads.test\n";
+            Assert.Equal("ERR 规则内容太少（1 条），已忽略", Run(1, "update", url + "list.txt", "--dir", dir));
+            Assert.Equal(25, AdBlock.RuleCount);
+            Assert.True(AdBlock.MatchDomain("ad24.made-up-ads.test"));
+        }
+        finally { http.Stop(); }
     }
 
     [Fact]
@@ -118,8 +167,9 @@ public class AdBlockTests : IDisposable
     }
 
     [Fact]
-    public void UnknownCommandPrintsUsage()
+    public void UnknownCommandOrMissingUrlPrintsUsage()
     {
         Assert.Contains("用法", Run(2, "frob"));
+        Assert.Contains("用法", Run(2, "update", "--dir", dir));
     }
 }
