@@ -9,6 +9,7 @@ static class Program
     public static int Main(string[] args)
     {
         string cmd = args.Length > 0 ? args[0] : "";
+        string dir = DirArg(args);
         if (cmd == "on" || cmd == "off" || cmd == "restore")
         {
             int rc = AdBlock.CliApply(args);
@@ -18,11 +19,11 @@ static class Program
         }
         if (cmd == "selftest")
         {
-            AdBlock.Dir = DirArg(args);
+            AdBlock.Dir = dir;
             return AdBlock.SelfTestCli();
         }
-        if (cmd == "update" && args.Length > 1 && args[1] != "--dir") return Update(args[1], DirArg(args));
-        if (cmd == "" || cmd == "--dir") return Resident(DirArg(args));
+        if (cmd == "update" && args.Length > 1 && args[1] != "--dir") return Update(args[1], dir);
+        if (cmd == "" || cmd == "--dir") return Resident(dir);
         Usage();
         return 2;
     }
