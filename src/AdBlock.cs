@@ -105,6 +105,8 @@ static class AdBlock
             string s = raw.Trim();
             if (s.Length == 0) continue;
             if (s[0] == '#') continue;
+            int hash = s.IndexOf('#');
+            if (hash >= 0) s = s.Substring(0, hash).Trim();   // 去掉行尾注释
             int sp = Math.Max(s.LastIndexOf(' '), s.LastIndexOf('\t'));
             if (sp >= 0) s = s.Substring(sp + 1).Trim();   // 去掉前面的 IP
             s = s.TrimEnd('.').ToLowerInvariant();
@@ -285,8 +287,10 @@ static class AdBlock
         {
             ProcessStartInfo si = new ProcessStartInfo("ipconfig", "/flushdns");
             si.UseShellExecute = false; si.CreateNoWindow = true;
-            Process p = Process.Start(si);
-            if (p != null) { p.WaitForExit(8000); }
+            using (Process p = Process.Start(si))
+            {
+                if (p != null) { p.WaitForExit(8000); }
+            }
         }
         catch { }
     }
@@ -331,6 +335,7 @@ static class AdBlock
         try { for (int i = 0; i < sinks.Count; i++) { try { sinks[i].Stop(); } catch { } } } catch { }
         sinks.Clear();
         SinkActive = false;
+        SaveStats(true);   // 节流没写进去的计数，停下时补写
     }
 
     static void SinkAccept(object arg)
