@@ -31,7 +31,7 @@ static class AdBlock
     static Dictionary<string, DateTime> toastAt = new Dictionary<string, DateTime>();
     public static Action<string, int> OnBlocked = null;   // (域名, 今日第几次)
 
-    static Encoding HostsEnc = Encoding.GetEncoding(28591);   // hosts 按 Latin-1 读写：1 字节/字符，原样往返
+    static Encoding HostsEnc = Encoding.Latin1;   // hosts 按 Latin-1 读写：1 字节/字符，原样往返
 
     // ───── 路径 ─────
     public static string HostsPath
