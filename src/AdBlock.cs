@@ -315,7 +315,7 @@ static class AdBlock
                     s.Start();
                     sinks.Add(s);
                     Thread t = new Thread(SinkAccept); t.IsBackground = true;
-                    t.Start((object)s);
+                    t.Start(s);
                     ok++;
                 }
                 catch (Exception e)
@@ -347,8 +347,7 @@ static class AdBlock
             try { c = srv.AcceptTcpClient(); } catch { break; }
             try
             {
-                TcpClient cc = c;
-                ThreadPool.QueueUserWorkItem(delegate(object st) { HandleConn((TcpClient)st); }, cc);
+                ThreadPool.QueueUserWorkItem(delegate(object st) { HandleConn((TcpClient)st); }, c);
             }
             catch { try { c.Close(); } catch { } }
         }
@@ -493,11 +492,9 @@ static class AdBlock
         int t;
         bool toast = false;
         string today;
-        DateTime dayNow;
         lock (Lk)
         {
-            dayNow = DateTime.Now;
-            today = dayNow.ToString("yyyy-MM-dd");
+            today = DateTime.Now.ToString("yyyy-MM-dd");
             if (statDate != today) { statDate = today; TodayCount = 0; }
             TodayCount++; TotalCount++;
             LastDomain = domain; LastTime = DateTime.Now.ToString("HH:mm:ss");
