@@ -577,23 +577,17 @@ static class AdBlock
             chk("规则含 doubleclick.net", Rules.Contains("doubleclick.net"));
             chk("规则含国产广告域 ads.toutiao.com", Rules.Contains("ads.toutiao.com"));
 
-            HashSet<string> x = new HashSet<string>();
-            ParseRules("0.0.0.0\tads.toutiao.com\r\n", x);
-            chk("TAB 分隔的 hosts 行也能解析", x.Contains("ads.toutiao.com"));
+            HashSet<string> parsed = new HashSet<string>();
+            ParseRules("0.0.0.0\tads.toutiao.com\r\n", parsed);
+            chk("TAB 分隔的 hosts 行也能解析", parsed.Contains("ads.toutiao.com"));
 
             // 匹配
-            bool m1 = MatchDomain("stats.g.doubleclick.net");
-            bool m2 = MatchDomain("gdt.qq.com");           // 精确命中
-            bool m3 = MatchDomain("example.com");          // 普通域名不能误伤
-            bool m4 = MatchDomain("localhost");
-            bool m5 = MatchDomain("127.0.0.1");
-            bool m6 = MatchDomain("203.0.113.10");         // 匠车堂自己的服务器不在黑名单里
-            chk("子域匹配 stats.g.doubleclick.net", m1);
-            chk("精确匹配 gdt.qq.com", m2);
-            chk("普通域名不误伤 example.com", !m3);
-            chk("localhost 不拦", !m4);
-            chk("IP 不拦", !m5);
-            chk("匠车堂服务器（IP）不拦", !m6);
+            chk("子域匹配 stats.g.doubleclick.net", MatchDomain("stats.g.doubleclick.net"));
+            chk("精确匹配 gdt.qq.com", MatchDomain("gdt.qq.com"));
+            chk("普通域名不误伤 example.com", !MatchDomain("example.com"));
+            chk("localhost 不拦", !MatchDomain("localhost"));
+            chk("IP 不拦", !MatchDomain("127.0.0.1"));
+            chk("匠车堂服务器（IP）不拦", !MatchDomain("203.0.113.10"));   // 匠车堂自己的服务器不在黑名单里
 
             // hosts 文本的拼接 / 清理 / 幂等
             string orig = "# sample\r\n127.0.0.1 localhost\r\n";
@@ -605,8 +599,7 @@ static class AdBlock
             chk("关闭后拦截段被移除", off.IndexOf(MARK_BEGIN) < 0 && off.IndexOf("doubleclick.net") < 0);
             chk("关闭后原有内容还在", off.IndexOf("127.0.0.1 localhost") >= 0);
             string on2 = BuildEnabledText(on);
-            int cnt = CountOf(on2, MARK_BEGIN);
-            chk("重复开启不叠加（幂等）", cnt == 1);
+            chk("重复开启不叠加（幂等）", CountOf(on2, MARK_BEGIN) == 1);
             chk("坏文件（只有头没有尾）也能清干净", StripBlock("# a\r\n" + MARK_BEGIN + "\r\n127.0.0.1 x.com\r\n").IndexOf(MARK_BEGIN) < 0);
 
             // 标记经过 hosts 编码 GetBytes→GetString 往返后还能识别（IsEnabled 靠的就是这个）
